@@ -68,9 +68,9 @@ namespace SatDumpTLEProxy
             try
             {
                 listener = new HttpListener();
-                // HttpListener matches on the Host header, so both host names are registered.
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-                listener.Prefixes.Add($"http://localhost:{port}/");
+                // HttpListener matches on the Host header. The wildcard takes 127.0.0.1, localhost
+                // and the absolute URLs (Host www.celestrak.org) of clients that use it as http_proxy.
+                listener.Prefixes.Add($"http://*:{port}/");
                 listener.Start();
             }
             catch (Exception ex)

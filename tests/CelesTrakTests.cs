@@ -41,6 +41,17 @@ namespace SatDumpTLEProxy.Tests
         }
 
         [Fact]
+        public void AnAbsoluteUrlSentToTheProxyIsAnsweredLikeTheDirectRequest()
+        {
+            using var proxy = new ProxyProcess(withStub: true);
+            proxy.Start();
+            var forwarded = proxy.GetThroughProxy("http://www.celestrak.org/NORAD/elements/active.txt");
+            Assert.Equal(HttpStatusCode.OK, forwarded.Status);
+            Assert.Contains("ISS (ZARYA)", forwarded.Body);
+            Assert.Equal(forwarded.Body, proxy.Get("/NORAD/elements/active.txt").Body);
+        }
+
+        [Fact]
         public void ASecondRequestWithin115MinutesIsAnsweredFromCache()
         {
             using var proxy = new ProxyProcess(withStub: true);
