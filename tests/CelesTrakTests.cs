@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SatDumpTLEProxy.Tests
@@ -118,6 +119,27 @@ namespace SatDumpTLEProxy.Tests
             var noaa = fromConfig.Get("/NORAD/elements/gp.php?GROUP=active").Body;
             Assert.Contains("NOAA 19", noaa);
             Assert.DoesNotContain("ISS", noaa);
+        }
+
+        [Fact]
+        public void LaunchStartsSatDumpWithThisProxyElseWarns()
+        {
+            using var proxy = new ProxyProcess(withStub: true);
+            // Mono reads the Windows path once as one file name, once with slashes.
+            string standIn = Path.Combine(ProxyProcess.RepoDir, "stubs", "satdump-ui");
+            File.CreateSymbolicLink(Path.Combine(proxy.Dir, @"C:\Program Files\SatDump\bin\satdump-ui.exe"), standIn);
+            Directory.CreateDirectory(Path.Combine(proxy.Dir, "C:/Program Files/SatDump/bin"));
+            File.CreateSymbolicLink(Path.Combine(proxy.Dir, "C:/Program Files/SatDump/bin/satdump-ui.exe"), standIn);
+            proxy.Start("/launch");
+            string self = "http://127.0.0.1:" + proxy.Port;
+            Assert.True(proxy.WaitFor($"[satdump-ui stand-in] proxy {self} (HTTP_PROXY {self}): "), proxy.Output);
+            Assert.Contains("[RICHIESTA] GET http://www.celestrak.org/NORAD/elements/gp.php?GROUP=active => ", proxy.Output);
+            string bytes = Regex.Match(proxy.Output, @"\(HTTP_PROXY .*\): (\d+) byte").Groups[1].Value;
+            Assert.True(proxy.WaitFor($"[OK] Risposta inviata con successo ({bytes} byte)"), proxy.Output);
+
+            using var missing = new ProxyProcess();
+            missing.Start("/launch");
+            Assert.True(missing.WaitFor(@"[WARN] File satdump-ui.exe non trovato in C:\Program Files\SatDump\bin\"), missing.Output);
         }
     }
 }
