@@ -24,7 +24,7 @@ namespace SatDumpTLEProxy.Tests
         public string CacheDir => Path.Combine(Dir, "cache");
         readonly StringBuilder output = new StringBuilder(), stubOutput = new StringBuilder();
         Process process, stub;
-        int stubPort = FreePort();
+        readonly int stubPort = FreePort();
 
         public ProxyProcess(bool withStub = false)
         {
