@@ -368,10 +368,10 @@ namespace SatDumpTLEProxy
                             }
 
                             string extraTle = Encoding.UTF8.GetString(extraData).Trim();
-                            // Bodies of 20 characters or fewer, the rate-limit notice and anything
-                            // containing "403" are left out of the merge rather than appended as
-                            // text.
-                            if (extraTle.Length > 20 && !extraTle.Contains("GP data has not updated") && !extraTle.Contains("403"))
+                            // Bodies of 20 characters or fewer, the rate-limit notice and a
+                            // "403 Forbidden" page are left out of the merge rather than appended
+                            // as text.
+                            if (extraTle.Length > 20 && !extraTle.Contains("GP data has not updated") && !extraTle.Contains("403 Forbidden"))
                             {
                                 // The blank line keeps each appended TLE block separate from
                                 // whatever text precedes it.
@@ -576,9 +576,10 @@ namespace SatDumpTLEProxy
                     }
                 }
             }
-            catch (WebException)
+            catch (WebException ex)
             {
                 // In caso di errore di rete o HTTP (es. 403 Forbidden) da parte di CelesTrak:
+                ex.Response?.Close();
                 byte[] fallback = GetFallbackData(url, cacheFilePath);
                 if (fallback != null)
                 {

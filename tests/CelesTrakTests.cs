@@ -20,11 +20,10 @@ namespace SatDumpTLEProxy.Tests
             var active = proxy.Get("/NORAD/elements/active.txt");
             Assert.Equal(HttpStatusCode.OK, active.Status);
             Assert.Contains("ISS (ZARYA)", active.Body);
-            // The list holds the default extras too, and each is appended once more, but for
-            // METEOR-M2 4: its TLE holds "403" (designator 24039A), and such bodies are left out.
-            foreach (string name in new[] { "NOAA 15", "NOAA 18", "NOAA 19", "METEOR-M2 3" })
+            // The list holds the default extras too, and each is appended once more, METEOR-M2 4
+            // as well, though its TLE holds the digits 403 (designator 24039A).
+            foreach (string name in new[] { "NOAA 15", "NOAA 18", "NOAA 19", "METEOR-M2 3", "METEOR-M2 4" })
                 Assert.Equal(2, Count(active.Body, name));
-            Assert.Equal(1, Count(active.Body, "METEOR-M2 4"));
             string cached = File.ReadAllText(Path.Combine(proxy.CacheDir, "group_active.txt"));
             Assert.Equal(1, Count(cached, "NOAA 15"));
             Assert.Contains("ISS (ZARYA)", cached);
