@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Diagnostics;
 
@@ -149,7 +150,7 @@ namespace SatDumpTLEProxy
                 try
                 {
                     string json = File.ReadAllText(configPath);
-                    System.Text.RegularExpressions.Match mPort = System.Text.RegularExpressions.Regex.Match(json, "\"port\"\\s*:\\s*(\\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Match mPort = Regex.Match(json, "\"port\"\\s*:\\s*(\\d+)", RegexOptions.IgnoreCase);
                     if (mPort.Success)
                     {
                         int p;
@@ -157,7 +158,7 @@ namespace SatDumpTLEProxy
                     }
 
                     // An empty quoted value does not match, so it cannot clear a redirect.
-                    System.Text.RegularExpressions.Match mRedirect = System.Text.RegularExpressions.Regex.Match(json, "\"redirect_url\"\\s*:\\s*\"([^\"]+)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Match mRedirect = Regex.Match(json, "\"redirect_url\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.IgnoreCase);
                     if (mRedirect.Success && !string.IsNullOrEmpty(mRedirect.Groups[1].Value.Trim()))
                     {
                         customRedirectUrl = mRedirect.Groups[1].Value.Trim();
@@ -166,7 +167,7 @@ namespace SatDumpTLEProxy
                     // The list is replaced, not extended. "[]" does not match, because at least
                     // one character is needed between the brackets, so the defaults stay. A list
                     // with no parsable numbers leaves it empty.
-                    System.Text.RegularExpressions.Match mExtra = System.Text.RegularExpressions.Regex.Match(json, "\"extra_satellites\"\\s*:\\s*\\[([^\\]]+)\\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Match mExtra = Regex.Match(json, "\"extra_satellites\"\\s*:\\s*\\[([^\\]]+)\\]", RegexOptions.IgnoreCase);
                     if (mExtra.Success)
                     {
                         extraSatellites.Clear();
@@ -490,10 +491,10 @@ namespace SatDumpTLEProxy
             try
             {
                 // Estrae il parametro CATNR o GROUP per la chiave cache
-                System.Text.RegularExpressions.Match matchCatnr = System.Text.RegularExpressions.Regex.Match(url, @"CATNR=(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                Match matchCatnr = Regex.Match(url, @"CATNR=(\d+)", RegexOptions.IgnoreCase);
                 if (matchCatnr.Success) return "catnr_" + matchCatnr.Groups[1].Value + ".txt";
 
-                System.Text.RegularExpressions.Match matchGroup = System.Text.RegularExpressions.Regex.Match(url, @"GROUP=([a-zA-Z0-9_-]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                Match matchGroup = Regex.Match(url, @"GROUP=([a-zA-Z0-9_-]+)", RegexOptions.IgnoreCase);
                 if (matchGroup.Success) return "group_" + matchGroup.Groups[1].Value.ToLower() + ".txt";
 
                 if (url.IndexOf("active.txt", StringComparison.OrdinalIgnoreCase) >= 0) return "group_active.txt";
@@ -505,7 +506,7 @@ namespace SatDumpTLEProxy
                 string key = pathClean + "_" + query;
                 // Every character outside letters, digits, '_' and '-' becomes '_', so
                 // "/a/b.txt?x=1" becomes "a_b_txt_x_1". The result is then cut to 80 characters.
-                key = System.Text.RegularExpressions.Regex.Replace(key, @"[^a-zA-Z0-9_-]", "_");
+                key = Regex.Replace(key, @"[^a-zA-Z0-9_-]", "_");
                 if (key.Length > 80) key = key.Substring(0, 80);
                 return key + ".txt";
             }
