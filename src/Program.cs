@@ -244,7 +244,7 @@ namespace SatDumpTLEProxy
             if (!File.Exists(exePath))
             {
                 Console.ForegroundColor = ConsoleColor.Yellow;
-                Console.WriteLine($"[WARN] File satdump-ui.exe non trovato in C:\\Program Files\\SatDump\\bin\\");
+                Console.WriteLine("[WARN] File satdump-ui.exe non trovato in C:\\Program Files\\SatDump\\bin\\");
                 Console.ResetColor();
                 return;
             }
@@ -281,7 +281,7 @@ namespace SatDumpTLEProxy
                     HttpListenerContext context = listener.GetContext();
                     // Each request runs on the thread pool, so a slow upstream fetch does not
                     // block accepting the next connection.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessRequest), context);
+                    ThreadPool.QueueUserWorkItem(ProcessRequest, context);
                 }
                 catch (Exception) 
                 {
@@ -300,15 +300,12 @@ namespace SatDumpTLEProxy
             HttpListenerRequest req = context.Request;
             HttpListenerResponse resp = context.Response;
 
-            string clientIp = req.RemoteEndPoint != null ? req.RemoteEndPoint.Address.ToString() : "local";
-            string rawUrl = req.RawUrl;
-
             try
             {
                 // With a custom redirect, targetUrl is the redirect URL itself, so the extras
                 // block below runs only if that URL also contains "GROUP=active" or "active.txt".
                 string targetUrl = ResolveTargetUrl(req);
-                Log($"[RICHIESTA] {req.HttpMethod} {rawUrl} => {targetUrl}");
+                Log($"[RICHIESTA] {req.HttpMethod} {req.RawUrl} => {targetUrl}");
 
                 // This stays text/plain on a cache hit. Only FetchUpstream replaces it with the
                 // upstream Content-Type.
@@ -364,8 +361,7 @@ namespace SatDumpTLEProxy
                             }
                             else
                             {
-                                string dummyMime;
-                                extraData = FetchUpstream(extraUrl, extraCachePath, out dummyMime);
+                                extraData = FetchUpstream(extraUrl, extraCachePath, out _);
                             }
 
                             string extraTle = Encoding.UTF8.GetString(extraData).Trim();
